@@ -1,0 +1,7 @@
+namespace BfAudioSharp;
+
+/// <summary>Codec of a BWAV block's data region.</summary>
+public enum BwavCodec : ushort { Pcm16 = 0, DspAdpcm = 1, Opus = 2 }
+
+/// <summary>Sample codec of an audio data region.</summary>
+public enum NwCodec : byte { Pcm8 = 0, Pcm16 = 1, DspAdpcm = 2, ImaAdpcm = 3 }
