@@ -32,6 +32,9 @@ public static partial class BFont
         return Enum.IsDefined(typeof(BFontPlatform), key) ? (BFontPlatform)key : null;
     }
 
+    /// <summary>An encrypted font is one whose header names a platform.</summary>
+    public static bool IsEncrypted(ReadOnlySpan<byte> data) => DetectPlatform(data) is not null;
+
     public static bool IsOpenFont(ReadOnlySpan<byte> data)
     {
         // Only the first four bytes are checked, so a truncated font with a valid tag still

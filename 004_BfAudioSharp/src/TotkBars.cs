@@ -70,7 +70,7 @@ public sealed class TotkBars
         {
             uint vol  = U32(data, amta + 16);   // offset of the volume block (0 when absent)
             uint four = U32(data, amta + 20);   // optional marker-table offset
-            var m = new TotkAmta { ChannelCount = amta + 49 < data.Length ? data[amta + 49] : 0 };
+            var v5 = new TotkAmta { ChannelCount = amta + 49 < data.Length ? data[amta + 49] : 0 };
             if (four != 0)
             {
                 // The marker-table offset is relative to the start of the AMTA block.
@@ -79,7 +79,7 @@ public sealed class TotkBars
                 for (int j = 0; j < n; j++)
                 {
                     int e = off + 4 + j * 0x10;
-                    m.Markers.Add(new TotkAmtaMarker
+                    v5.Markers.Add(new TotkAmtaMarker
                     {
                         Id     = U32(data, e),
                         Name   = CString(data, e + 4 + (int)U32(data, e + 4)),
@@ -93,16 +93,16 @@ public sealed class TotkBars
             try
             {
                 int soundPath = (int)U32(data, amta + 36);
-                m.Name = CString(data, amta + 36 + soundPath);
+                v5.Name = CString(data, amta + 36 + soundPath);
             }
-            catch (InvalidDataException) { m.Name = ""; }
+            catch (InvalidDataException) { v5.Name = ""; }
             if (vol != 0)
             {
-                m.VolumeDb = F32(data, amta + (int)vol + 12);
+                v5.VolumeDb = F32(data, amta + (int)vol + 12);
                 // Volumes at or below -100 dB are treated as silence rather than converted.
-                m.VolumeLinear = m.VolumeDb > -100f ? Math.Pow(10, m.VolumeDb / 20.0) : 0.0;
+                v5.VolumeLinear = v5.VolumeDb > -100f ? Math.Pow(10, v5.VolumeDb / 20.0) : 0.0;
             }
-            return m;
+            return v5;
         }
 
         int fileSec = amta + (int)U32(data, amta + 12);
