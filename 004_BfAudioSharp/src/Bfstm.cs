@@ -264,8 +264,7 @@ public sealed class BfstmFile : StreamFileBase
         int i = (block * Channels.Count + channel) * 4;
         return SeekTable == null || i + 4 > SeekTable.Length
             ? ((short)0, (short)0)
-            : (System.Buffers.Binary.BinaryPrimitives.ReadInt16LittleEndian(SeekTable.AsSpan(i)),
-               System.Buffers.Binary.BinaryPrimitives.ReadInt16LittleEndian(SeekTable.AsSpan(i + 2)));
+            : (new NwReader(SeekTable, BigEndian).S16(i), new NwReader(SeekTable, BigEndian).S16(i + 2));
     }
 
     public static BfstmFile FromBinary(ReadOnlySpan<byte> d)

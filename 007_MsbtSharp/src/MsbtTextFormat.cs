@@ -61,7 +61,7 @@ internal static partial class MsbtTextFormat
             if (!byLabel.TryGetValue(label, out var message))
             {
                 if (!addNewLabels)
-                    throw new FormatException($"Unknown MSBT label: {label}");
+                    throw new FormatException($"Line {i + 1}: Unknown MSBT label: {label}");
                 // A new message gets a zeroed attribute of the file's attribute size. It gets
                 // style 0 only when other messages exist; otherwise the style stays null.
                 message = new MsbtMessage
