@@ -157,7 +157,7 @@ internal static class BymlYaml
                 : node.AsHashMap.Select(e => (e.Key.ToString(node.Type == BymlType.HashMap32 ? "x8" : "x16"), e.Value));
             foreach (var (key, child) in entries)
             {
-                emitter.Emit(new Scalar(key));
+                emitter.Emit(new Scalar(AnchorName.Empty, TagName.Empty, key, Style(key), true, true));
                 Write(emitter, child, places, anchors);
             }
             emitter.Emit(new MappingEnd());
@@ -178,9 +178,12 @@ internal static class BymlYaml
             _ => ("", "null"),
         };
         // An untagged string that would read as another type is quoted.
-        emitter.Emit(new Scalar(anchor, type == "" ? TagName.Empty : new TagName(type), value, ScalarStyle.Any,
+        emitter.Emit(new Scalar(anchor, type == "" ? TagName.Empty : new TagName(type), value, type == "" ? Style(value) : ScalarStyle.Any,
             type == "" && Plain(value).Type == node.Type, type == ""));
     }
+
+    // A plain or folded scalar would drop or fold a control character; a double-quoted one escapes it.
+    static ScalarStyle Style(string text) => text.Any(char.IsControl) ? ScalarStyle.DoubleQuoted : ScalarStyle.Any;
 
     // Always shows a '.' or an exponent, so the value reads back as a float, not an int.
     static string Float(float value)

@@ -70,6 +70,10 @@ public class BymlTests
         // A shared node reads back as one object, so it is written once again.
         Assert.Equal(anchors, ReferenceEquals(back["v"], back["y"]!.AsHashMap[0xDEADBEEF]));
         Assert.Equal(anchors, tree.ToBinary().SequenceEqual(back.ToBinary()));
+        // Control characters in a key or a string come back unchanged.
+        var texts = Byml.Map(new Dictionary<string, Byml> { ["\tkey"] = "x\t", ["s"] = "\tx", ["t"] = "\t", ["r"] = "a\r\nb", ["n"] = "\n" });
+        Assert.Equal(texts.AsMap.Select(e => (e.Key, e.Value.String)),
+            Byml.FromYaml(texts.ToYaml(anchors)).AsMap.Select(e => (e.Key, e.Value.String)));
     }
 
     [Fact]
