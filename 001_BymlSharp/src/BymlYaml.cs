@@ -178,7 +178,7 @@ internal static class BymlYaml
             _ => ("", "null"),
         };
         // An untagged string that would read as another type is quoted.
-        emitter.Emit(new Scalar(anchor, type == "" ? TagName.Empty : new TagName(type), value, type == "" ? Style(value) : ScalarStyle.Any,
+        emitter.Emit(new Scalar(anchor, type == "" ? TagName.Empty : new TagName(type), value, Style(value),
             type == "" && Plain(value).Type == node.Type, type == ""));
     }
 
