@@ -1,6 +1,7 @@
 namespace SarcSharp;
 
 using System.Buffers.Binary;
+using System.Globalization;
 using System.Text;
 
 /// A SARC archive.
@@ -108,7 +109,7 @@ public sealed class SarcFile
     {
         // SFAT is binary-searched by hash, so the nodes must be sorted by it. Names are a
         // tie-break for names whose hashes collide.
-        var ordered = Entries.OrderBy(e => Hash(e.Name, HashKey)).ThenBy(e => e.Name, StringComparer.Ordinal).ToList();
+        var ordered = Entries.OrderBy(e => NodeHash(e.Name)).ThenBy(e => e.Name, StringComparer.Ordinal).ToList();
 
         var sfat = SarcHeaderSize;
         var nodes = sfat + SfatHeaderSize;
@@ -121,8 +122,10 @@ public sealed class SarcFile
         {
             nameOffsets.Add(nameBytes);
             // Each name takes its UTF-8 length plus a NUL, rounded up to 4. "abc" takes 4 bytes
-            // and "abcd" takes 8, so every offset stays a multiple of 4.
-            nameBytes = Align(nameBytes + Encoding.UTF8.GetByteCount(entry.Name) + 1, 4);
+            // and "abcd" takes 8, so every offset stays a multiple of 4. A node read without a
+            // name takes none.
+            if (StoredHash(entry.Name) == null)
+                nameBytes = Align(nameBytes + Encoding.UTF8.GetByteCount(entry.Name) + 1, 4);
         }
 
         // The body's data offset is set by the first file's alignment.
@@ -158,10 +161,10 @@ public sealed class SarcFile
         for (var i = 0; i < ordered.Count; i++)
         {
             var node = nodes + i * NodeSize;
-            w.U32(node, Hash(ordered[i].Name, HashKey));
+            w.U32(node, NodeHash(ordered[i].Name));
             // The offset is stored in 4-byte units, which is exact because every name offset is a
             // multiple of 4. The reader multiplies it back by 4.
-            w.U32(node + 4, 0x01000000 | (uint)(nameOffsets[i] / 4)); // Top byte 1: a string offset.
+            w.U32(node + 4, StoredHash(ordered[i].Name) == null ? 0x01000000 | (uint)(nameOffsets[i] / 4) : 0); // Top byte 1: a string offset.
             w.U32(node + 8, (uint)(bodies[i].Begin - dataOffset));
             w.U32(node + 12, (uint)(bodies[i].End - dataOffset));
         }
@@ -174,7 +177,8 @@ public sealed class SarcFile
         // The output array starts zero-filled, so each name's NUL terminator and its padding to 4
         // bytes need no writing. The same holds for the gaps between aligned bodies.
         for (var i = 0; i < ordered.Count; i++)
-            Encoding.UTF8.GetBytes(ordered[i].Name).CopyTo(output.AsSpan(names + nameOffsets[i]));
+            if (StoredHash(ordered[i].Name) == null)
+                Encoding.UTF8.GetBytes(ordered[i].Name).CopyTo(output.AsSpan(names + nameOffsets[i]));
 
         for (var i = 0; i < ordered.Count; i++)
             ordered[i].Data.CopyTo(output.AsSpan(bodies[i].Begin));
@@ -195,6 +199,17 @@ public sealed class SarcFile
     /// stays 16.
     /// </summary>
     private static int Align(int value, int to) => (value + to - 1) / to * to;
+
+    /// The hash a node is written with: the stored one for a node read without a name, else the
+    /// name's.
+    private uint NodeHash(string name) => StoredHash(name) ?? Hash(name, HashKey);
+
+    /// The hash kept in the name the reader gives a node without one: "0x" and the hash in eight
+    /// hex digits. Null for any other name.
+    private static uint? StoredHash(string name) =>
+        name.StartsWith("0x", StringComparison.Ordinal)
+        && uint.TryParse(name.AsSpan(2), NumberStyles.AllowHexSpecifier, null, out var hash)
+        && name == $"0x{hash:X8}" ? hash : null;
 
     /// The hash over file names: the running hash is multiplied by the key and each
     /// character added, wrapping.

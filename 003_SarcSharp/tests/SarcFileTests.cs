@@ -46,6 +46,8 @@ public class SarcFileTests
         var entry = Assert.Single(SarcFile.FromBinary(bytes).Entries);
         Assert.Equal("0x000F4046", entry.Name);
         Assert.Equal([1, 2], entry.Data);
+        // Rewritten, the node keeps its stored hash and stays unnamed.
+        Assert.Equal(bytes[0x20..0x28], new SarcFile { Entries = { entry } }.Write()[0x20..0x28]);
     }
 
     [Theory]

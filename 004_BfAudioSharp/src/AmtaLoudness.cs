@@ -209,8 +209,8 @@ public static class AmtaLoudness
         // points to.
         var extAt = amtaOffset + 36 + (int)BinaryPrimitives.ReadUInt32LittleEndian(data[(amtaOffset + 36)..]);
         var start = amtaOffset + 52;
-        // Scans 4-byte steps for a 20-byte record: a type word followed by five floats.
-        for (var at = start; at < extAt - 19 && at + 20 <= data.Length; at += 4)
+        // Scans 4-byte steps for a 24-byte record: a type word followed by five floats.
+        for (var at = start; at < extAt - 23 && at + 24 <= data.Length; at += 4)
         {
             var kind = BinaryPrimitives.ReadUInt32LittleEndian(data[at..]);
             // The type word must lie in 0x40–0xFF and end in nibble F.

@@ -152,7 +152,7 @@ public sealed class BfsarFile
                     }
 
                     break;
-                case NwBlockType.SeqArchiveInfo:
+                case NwBlockType.WaveArchiveInfo:
                     foreach (var e in r.RefTable(tb_at))
                     {
                         int at = tb_at + e.Offset;

@@ -55,7 +55,7 @@ public static class Bwav
     {
         // A clip counts as a dummy when it has no channels or the first channel's sample count
         // field is zero; anything too short or not a BWAV is simply not a dummy.
-        if (data.Length < 0x1C || !IsBwav(data))
+        if (data.Length < 0x20 || !IsBwav(data))
             return false;
         return BinaryPrimitives.ReadUInt16LittleEndian(data[0x0E..]) == 0
             || BinaryPrimitives.ReadUInt32LittleEndian(data[0x1C..]) == 0;

@@ -8,11 +8,11 @@ public static class NwBlockType
     public const ushort Info = 0x2001;
     public const ushort Info2 = 0x2002;
 
-    // The eight tables at the start of a BFSAR INFO block; SeqArchiveInfo is the wave-archive table.
+    // The eight tables at the start of a BFSAR INFO block.
     public const ushort SoundInfo = 0x2100;
     public const ushort BankInfo = 0x2101;
     public const ushort PlayerInfo = 0x2102;
-    public const ushort SeqArchiveInfo = 0x2103;
+    public const ushort WaveArchiveInfo = 0x2103;
     public const ushort SoundGroupInfo = 0x2104;
     public const ushort GroupInfo = 0x2105;
     public const ushort FileInfo = 0x2106;

@@ -32,9 +32,9 @@ public static class Wav
                 loopStart = (int)BinaryPrimitives.ReadUInt32LittleEndian(body[44..]);
                 loopEnd = (int)BinaryPrimitives.ReadUInt32LittleEndian(body[48..]);
             }
-            // The size is capped so the addition can't overflow int, and odd-sized chunks skip a
-            // pad byte as RIFF requires.
-            pos += 8 + (int)Math.Min(size, 0x7FFFFFEFu) + (int)(size & 1);
+            // The sum is taken in long and capped at the end so it can't overflow int, and odd-sized
+            // chunks skip a pad byte as RIFF requires.
+            pos = (int)Math.Min(pos + 8L + size + (size & 1), wav.Length);
         }
         // A fmt body shorter than 16 bytes can't hold the bits-per-sample field at 14.
         if (!hasFmt || !hasData || fmt.Length < 16) throw new InvalidDataException("WAV file is missing fmt or data chunk");

@@ -159,7 +159,7 @@ public class NwReaderTests
         s.Align(4).Link(8, 0).U32(0, 3).U16(0, 3).U32(1, 2, -1, -1).U16(1, 0).U32(-1, -1, 0, 0x01000000).U16(1, 0).U32(-1, -1, 1, 0x01000001);
 
         var w = new NwWriter(false);
-        foreach (var t in new[] { SoundInfo, SoundGroupInfo, BankInfo, SeqArchiveInfo, GroupInfo, PlayerInfo, FileInfo, PlayerParam })
+        foreach (var t in new[] { SoundInfo, SoundGroupInfo, BankInfo, WaveArchiveInfo, GroupInfo, PlayerInfo, FileInfo, PlayerParam })
             w.Ref(t);
         // Sounds name themselves through optional-param bit 0; the stream sound also sets bit 3.
         var snd = w.Link(0, 0).Table(3);

@@ -63,6 +63,10 @@ public class WavTests
         var audio = Wav.Parse(Wav.Write(new PcmAudio { SampleRate = 32000, Channels = [Left, Right] }));
         Assert.Equal((32000, null), (audio.SampleRate, audio.LoopEnd));
         Assert.Equal([Left, Right], audio.Channels);
+        // A streamed file declares the largest data size; the data is clipped to the bytes present.
+        var streamed = Wav.Write(new PcmAudio { SampleRate = 32000, Channels = [Left, Right] });
+        BinaryPrimitives.WriteUInt32LittleEndian(streamed.AsSpan(40), uint.MaxValue);
+        Assert.Equal([Left, Right], Wav.Parse(streamed).Channels);
         Assert.Throws<InvalidDataException>(() => Wav.Parse(Riff(1, 8, new byte[6])));
         Assert.Throws<InvalidDataException>(() => Wav.Parse(Riff(2, 16, new byte[6])));
     }
