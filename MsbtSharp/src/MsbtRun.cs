@@ -4,7 +4,6 @@ using System.Linq;
 
 namespace MsbtSharp;
 
-// ===== MsbtRun.cs =====
 /// <summary>
 /// Represents a decoded portion of an in‑game message.
 /// A message consists of plain text and inline tags.
@@ -66,5 +65,4 @@ public sealed class MsbtMessage
     public byte[] Trailing { get; set; } = [];
 }
 
-// ===== MsbtSection.cs =====
 public sealed record MsbtSection(string Magic, byte[] Data);
