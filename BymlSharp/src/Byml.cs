@@ -232,8 +232,8 @@ public sealed class Byml
     {
         int n => n,
         uint n => n,
-        long n => (double)n,
-        ulong n => (double)n,
+        long n => n,
+        ulong n => n,
         float n => n,
         double n => n,
         bool n => n ? 1 : 0,

@@ -150,12 +150,12 @@ static class BymlReader
             // Saves the enclosing container's lowest offset, because reading this container resets
             // it. Afterwards the enclosing value becomes the smaller of the two, so a parent's
             // ceiling covers every value nested below it.
-            var previousLast = t.FirstValue;
+            var enclosingFirstValue = t.FirstValue;
             t.FirstValue = int.MaxValue;
             var node = ReadValue(c, t, value, type);
             t.Nodes[(value, type)] = node;
             t.LastNodeFirstValue = t.FirstValue;
-            t.FirstValue = Math.Min(previousLast, t.FirstValue);
+            t.FirstValue = Math.Min(enclosingFirstValue, t.FirstValue);
             return node;
         }
 
@@ -169,12 +169,12 @@ static class BymlReader
         // type) so that a value stored once becomes one shared object.
         t.LastNodeFirstValue = value;
         t.FirstValue = Math.Min(t.FirstValue, value);
-        if (!t.Nodes.TryGetValue((value, type), out var node2))
+        if (!t.Nodes.TryGetValue((value, type), out var scalar))
         {
-            t.Nodes[(value, type)] = node2 = ReadValue(c, t, value, type);
+            t.Nodes[(value, type)] = scalar = ReadValue(c, t, value, type);
         }
 
-        return node2;
+        return scalar;
     }
 
     static Byml ReadValue(in Cursor c, Tables t, int value, BymlType type) => type switch
@@ -237,33 +237,33 @@ static class BymlReader
         // values in the file: containers and other out-of-line values are each
         // sorted by offset, then merged, comparing a container by the lowest
         // offset it holds or, when it holds none, by key.
-        var containers = Enumerable.Range(0, count).Where(i => !BymlWriter.IsInline(entries[i].Type)).ToArray();
-        var indexed = containers.Where(i => entries[i].Type is BymlType.HashMap32 or BymlType.HashMap64 or BymlType.Array or BymlType.Map)
+        var outOfLine = Enumerable.Range(0, count).Where(i => !BymlWriter.IsInline(entries[i].Type)).ToArray();
+        var containers = outOfLine.Where(i => entries[i].Type is BymlType.HashMap32 or BymlType.HashMap64 or BymlType.Array or BymlType.Map)
             .OrderBy(i => entries[i].Value).ToArray();
-        var fresh = containers.Where(i => entries[i].Type is not (BymlType.HashMap32 or BymlType.HashMap64 or BymlType.Array or BymlType.Map))
+        var scalars = outOfLine.Where(i => entries[i].Type is not (BymlType.HashMap32 or BymlType.HashMap64 or BymlType.Array or BymlType.Map))
             .OrderBy(i => entries[i].Value).ToArray();
 
-        var sequence = new List<int>(containers.Length);
+        var sequence = new List<int>(outOfLine.Length);
         var i1 = 0;
         var i2 = 0;
-        while (i1 < indexed.Length || i2 < fresh.Length)
+        while (i1 < containers.Length || i2 < scalars.Length)
         {
             // Takes the container when its lowest nested offset comes before the next out-of-line
             // scalar. A container with no recorded offset falls back to an ordinal key comparison.
-            var takeIndexed = i2 == fresh.Length
-                || (i1 < indexed.Length
-                    && (ceilings[indexed[i1]] != int.MaxValue
-                        ? ceilings[indexed[i1]] < entries[fresh[i2]].Value
-                        : string.CompareOrdinal(entries[indexed[i1]].Key, entries[fresh[i2]].Key) < 0));
-            sequence.Add(takeIndexed ? indexed[i1++] : fresh[i2++]);
+            var takeContainer = i2 == scalars.Length
+                || (i1 < containers.Length
+                    && (ceilings[containers[i1]] != int.MaxValue
+                        ? ceilings[containers[i1]] < entries[scalars[i2]].Value
+                        : string.CompareOrdinal(entries[containers[i1]].Key, entries[scalars[i2]].Key) < 0));
+            sequence.Add(takeContainer ? containers[i1++] : scalars[i2++]);
         }
 
         // Inline entries keep their slot; only the out-of-line slots are reassigned in merged
         // order.
         var slots = Enumerable.Range(0, count).ToArray();
-        for (var i = 0; i < containers.Length; i++)
+        for (var i = 0; i < outOfLine.Length; i++)
         {
-            slots[containers[i]] = sequence[i];
+            slots[outOfLine[i]] = sequence[i];
         }
 
         var result = new Dictionary<string, Byml>(count, StringComparer.Ordinal);
@@ -375,11 +375,11 @@ static class BymlReader
         bool Map(ReadOnlySpan<byte> data, Byml node)
         {
             var entries = node.AsMap.ToList();
-            var containers = Enumerable.Range(0, entries.Count)
+            var outOfLine = Enumerable.Range(0, entries.Count)
                 .Where(i => !BymlWriter.IsInline(entries[i].Value.Type))
                 .ToArray();
-            var remaining = containers.Select(i => entries[i]).ToList();
-            var chosen = new List<KeyValuePair<string, Byml>>(containers.Length);
+            var remaining = outOfLine.Select(i => entries[i]).ToList();
+            var chosen = new List<KeyValuePair<string, Byml>>(outOfLine.Length);
             while (remaining.Count > 0)
             {
                 int picked = -1;
@@ -389,14 +389,13 @@ static class BymlReader
                     // completely.
                     var mark = _position;
                     var orderMark = _visitOrder.Count;
-                    var attempt = mark;
                     if (Child(data, remaining[i].Value))
                     {
                         picked = i;
                         break;
                     }
 
-                    _position = attempt;
+                    _position = mark;
                     // Containers first visited during a failed attempt are forgotten, so a later
                     // attempt can lay them out again.
                     for (var u = _visitOrder.Count - 1; u >= orderMark; u--)
@@ -417,14 +416,14 @@ static class BymlReader
             }
 
             // Returns without rebuilding when the matched order already equals the map's order.
-            if (containers.Select((slot, i) => entries[slot].Key == chosen[i].Key).All(same => same))
+            if (outOfLine.Select((slot, i) => entries[slot].Key == chosen[i].Key).All(same => same))
             {
                 return true;
             }
 
-            for (var i = 0; i < containers.Length; i++)
+            for (var i = 0; i < outOfLine.Length; i++)
             {
-                entries[containers[i]] = chosen[i];
+                entries[outOfLine[i]] = chosen[i];
             }
 
             var map = node.AsMap;
@@ -452,10 +451,10 @@ static class BymlReader
                         var alignment = node.BinaryAlignment;
                         if (alignment > 1)
                         {
-                            var data0 = at + lengthGap;
+                            var payload = at + lengthGap;
                             // Aligns the payload, not the header: with 8 header bytes at 0x24 and
                             // alignment 16, the data lands at 0x30 and the header starts at 0x28.
-                            at = ((data0 + alignment - 1) / alignment) * alignment - lengthGap;
+                            at = ((payload + alignment - 1) / alignment) * alignment - lengthGap;
                         }
                     }
 

@@ -32,8 +32,8 @@ internal static class BymlWriter
         // The header is zero-filled here and its fields are set at the end, once the table and
         // root offsets are known.
         buffer.Reserve(HeaderSize);
-        int stringOffset = WriteStringTable(buffer, keyValues);
-        int valueOffset = WriteStringTable(buffer, stringValues);
+        int hashOffset = WriteStringTable(buffer, keyValues);
+        int stringOffset = WriteStringTable(buffer, stringValues);
 
         IEqualityComparer<Byml> identity = shareIdenticalContainers
             ? ContentComparer.Instance
@@ -61,8 +61,8 @@ internal static class BymlWriter
         buffer.SetU8(0, bigEndian ? (byte)'B' : (byte)'Y');
         buffer.SetU8(1, bigEndian ? (byte)'Y' : (byte)'B');
         buffer.SetU16(2, (ushort)version);
-        buffer.SetI32(4, stringOffset);
-        buffer.SetI32(8, valueOffset);
+        buffer.SetI32(4, hashOffset);
+        buffer.SetI32(8, stringOffset);
         buffer.SetI32(12, rootOffset);
         return buffer.ToArray();
     }
@@ -164,12 +164,12 @@ internal static class BymlWriter
         }
     }
 
-    static void WriteContainer(Buffer buffer, Byml node, Placement at)
+    static void WriteContainer(Buffer buffer, Byml node, Placement placement)
     {
         var staged = new List<(int At, Byml Child)>();
         void WriteChild(Byml child, int patchAt)
         {
-            if (Inline(buffer, child, at.Strings, patchAt))
+            if (Inline(buffer, child, placement.Strings, patchAt))
                 return;
             if (child.IsContainer)
             {
@@ -178,9 +178,8 @@ internal static class BymlWriter
                 staged.Add((patchAt, child));
                 return;
             }
-            buffer.SetI32(patchAt, at.Values[child]);
+            buffer.SetI32(patchAt, placement.Values[child]);
         }
-        var keys = at.Keys;
         switch (node.Type)
         {
             case BymlType.Array:
@@ -210,7 +209,7 @@ internal static class BymlWriter
                 foreach (var (key, child) in entries)
                 {
                     // Only the low 24 bits of the key index are written.
-                    buffer.AddU24(keys[key]);
+                    buffer.AddU24(placement.Keys[key]);
                     buffer.AddU8((byte)child.Type);
                     // The value slot position is remembered per key so the second pass can patch
                     // it after every entry has been laid out.
@@ -256,7 +255,7 @@ internal static class BymlWriter
         {
             // Placed uses the sharing comparer, so a repeated instance, or with content sharing a
             // structurally equal container, reuses the first offset.
-            if (at.Placed.TryGetValue(child, out int existing))
+            if (placement.Placed.TryGetValue(child, out int existing))
             {
                 // Container already written; every reference points there.
                 buffer.SetI32(patchAt, existing);
@@ -266,8 +265,8 @@ internal static class BymlWriter
             // during the recursion points here.
             buffer.Align(ContainerHeaderSize);
             buffer.SetI32(patchAt, buffer.Length);
-            at.Placed.Add(child, buffer.Length);
-            WriteContainer(buffer, child, at);
+            placement.Placed.Add(child, buffer.Length);
+            WriteContainer(buffer, child, placement);
         }
     }
 
