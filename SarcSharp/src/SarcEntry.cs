@@ -4,4 +4,4 @@ namespace SarcSharp;
 /// <param name="Name">The file's name inside the archive.</param>
 /// <param name="Data">The file's contents. The bytes are referenced, not copied.</param>
 /// <param name="Alignment">How the file is aligned inside the archive.</param>
-public sealed record SarcEntry(string Name, byte[] Data, int Alignment = 8);
+public sealed record SarcEntry(string Name, byte[] Data, int Alignment = SarcFile.DefaultAlignment);
