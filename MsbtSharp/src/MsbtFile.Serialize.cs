@@ -139,12 +139,12 @@ public sealed partial class MsbtFile
 			file.NumberLines = new SortedDictionary<uint, int>();
 			if (lines.Size < 4)
 				throw new InvalidDataException("NLI1 section is too small.");
-			var lcount = (int)r.U32(lines.Offset);
-			if (lcount < 0 || lcount > (lines.Size - 4) / 8)
+			var lineCount = (int)r.U32(lines.Offset);
+			if (lineCount < 0 || lineCount > (lines.Size - 4) / 8)
 				throw new InvalidDataException("NLI1 entry count exceeds the section.");
 			// Each NLI1 entry is an id and a line, 4 bytes each, so the count may not exceed (size
 			// - 4) / 8; a repeated id keeps the last line read.
-			for (var i = 0; i < lcount; i++)
+			for (var i = 0; i < lineCount; i++)
 				file.NumberLines[r.U32(lines.Offset + 4 + i * 8)] = (int)r.U32(lines.Offset + 8 + i * 8);
 		}
 
@@ -160,13 +160,12 @@ public sealed partial class MsbtFile
 		var offset = BigEndian ? BinaryPrimitives.ReadUInt32BigEndian(a) : BinaryPrimitives.ReadUInt32LittleEndian(a);
 		// The pool starts right after the 8-byte ATR1 header and the entry table, e.g. 3 entries
 		// of 4 bytes put it at 20, so an attribute value of 24 reads from pool byte 4.
-		var good = 8 + AttributeCount * 4;
-		var rel = (int)offset - good;
+		var poolStart = 8 + AttributeCount * 4;
+		var rel = (int)offset - poolStart;
 		// An offset equal to the pool length yields an empty string rather than failing.
 		if (rel < 0 || rel > AttributePool.Length)
 			return null; // not a shared-pool reference (e.g. zero-filled entry)
-		var name = ReadString(AttributePool.AsSpan(rel), out _);
-		return name;
+		return ReadString(AttributePool.AsSpan(rel), out _);
 	}
 
 	private string ReadString(ReadOnlySpan<byte> d, out int consumed)
@@ -314,12 +313,12 @@ public sealed partial class MsbtFile
 		// A file that had no LBL1 gets 101 buckets; an existing count is kept so that labels hash
 		// to the same buckets.
 		var slots = LabelSlotCount == 0 ? DefaultLabelSlots : LabelSlotCount;
-		var bucket = new List<(string Label, int Id)>[slots];
-		for (var i = 0; i < bucket.Length; i++)
-			bucket[i] = new();
+		var buckets = new List<(string Label, int Id)>[slots];
+		for (var i = 0; i < buckets.Length; i++)
+			buckets[i] = new();
 		for (var i = 0; i < Messages.Count; i++)
 			if (Messages[i].Label is { } label)
-				bucket[LabelHash(label, slots)].Add((label, i));
+				buckets[LabelHash(label, slots)].Add((label, i));
 
 		var head = new byte[4 + slots * 8];
 		Put(head, 0, slots);
@@ -327,11 +326,11 @@ public sealed partial class MsbtFile
 		var bodyOffset = head.Length;
 		for (var slot = 0; slot < slots; slot++)
 		{
-			Put(head, 4 + slot * 8, (uint)bucket[slot].Count);
+			Put(head, 4 + slot * 8, (uint)buckets[slot].Count);
 			// Bucket offsets count from the start of LBL1 data, including the 4-byte count and the
 			// 8-byte-per-slot table.
 			Put(head, 8 + slot * 8, (uint)(bodyOffset + body.Count));
-			foreach (var (name, id) in bucket[slot])
+			foreach (var (name, id) in buckets[slot])
 			{
 				var utf8 = System.Text.Encoding.UTF8.GetBytes(name);
 				// The length is stored in one byte, so a label name is limited to 255 UTF-8 bytes.
@@ -346,10 +345,10 @@ public sealed partial class MsbtFile
 	/// <summary>MSBT label hash: the accumulator is multiplied by 1170 and each UTF-8 byte added, modulo <paramref name="slots"/>.</summary>
 	internal static int LabelHash(string label, uint slots)
 	{
-		uint unit = 0;
+		uint hash = 0;
 		foreach (var b in System.Text.Encoding.UTF8.GetBytes(label))
-			unit = unit * 1170u + b;
-		return (int)(unit % slots);
+			hash = hash * 1170u + b;
+		return (int)(hash % slots);
 	}
 
 	private byte[] BuildAttributes()

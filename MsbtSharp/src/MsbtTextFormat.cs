@@ -48,8 +48,7 @@ internal static partial class MsbtTextFormat
             List<MsbtRun> runs;
             try
             {
-                var content = ParseValue(rawLine[(colon + 1)..]);
-                runs = Parse(content, file, tags);
+                runs = Parse(ParseValue(rawLine[(colon + 1)..]), file, tags);
             }
             catch (FormatException exception)
             {
