@@ -69,7 +69,7 @@ public static class AmtaLoudness
     /// Linear interpolation between neighbouring ranks; for 5 items at 95 the rank is 3.8, giving
     /// 80% of the way from item 3 to item 4. The list must be non-empty and ascending.
     /// </summary>
-    private static double Percentile(System.Collections.Generic.List<double> sorted, double pct)
+    private static double Percentile(List<double> sorted, double pct)
     {
         var rank = (sorted.Count - 1) * pct / 100.0;
         var lower = (int)Math.Floor(rank);
@@ -80,9 +80,9 @@ public static class AmtaLoudness
     /// <summary>
     /// Sliding averages with stride one block; fewer blocks than the width yields an empty list.
     /// </summary>
-    private static System.Collections.Generic.List<double> WindowMeans(System.Collections.Generic.List<double> blocks, int width)
+    private static List<double> WindowMeans(List<double> blocks, int width)
     {
-        var windows = new System.Collections.Generic.List<double>();
+        var windows = new List<double>();
         for (int start = 0; start + width <= blocks.Count; start++)
         {
             double sum = 0;
@@ -111,8 +111,8 @@ public static class AmtaLoudness
         // divided by the full size, so its trailing frames count as silence.
         int blockSize = Math.Max(1, sampleRate / 10);
         int blocks = (frames + blockSize - 1) / blockSize;
-        var mean = new System.Collections.Generic.List<double>(new double[blocks]);
-        var rms = new System.Collections.Generic.List<double>(new double[blocks]);
+        var mean = new List<double>(new double[blocks]);
+        var rms = new List<double>(new double[blocks]);
 
         int maxSample = 0;
         foreach (var channel in channels)
@@ -155,7 +155,7 @@ public static class AmtaLoudness
         var momentary = WindowMeans(mean, 4);
         double momentaryMax = Lufs(momentary.Max());
 
-        double floor = FloorDb;
+        double integrated = FloorDb;
         // Two-pass gating: drop windows at or below -70 absolute, then those not above 10 dB under
         // the mean of the survivors; if nothing passes, Integrated stays at FloorDb.
         var gated = momentary.Where(e => Lufs(e) > -70.0).ToList();
@@ -164,19 +164,19 @@ public static class AmtaLoudness
             double relative = Lufs(gated.Sum() / gated.Count) - 10.0;
             gated = gated.Where(e => Lufs(e) > relative).ToList();
             if (gated.Count > 0)
-                floor = Lufs(gated.Sum() / gated.Count);
+                integrated = Lufs(gated.Sum() / gated.Count);
         }
 
         double lra = 0;
         // Range needs at least one 3-second window (30 blocks); shorter audio reports 0.
         if (mean.Count >= 30)
         {
-            var shortlterm = WindowMeans(mean, 30).Where(e => Lufs(e) > -70.0).ToList();
-            if (shortlterm.Count > 0)
+            var shortTerm = WindowMeans(mean, 30).Where(e => Lufs(e) > -70.0).ToList();
+            if (shortTerm.Count > 0)
             {
                 // The range uses a 20 dB relative gate, wider than the 10 dB used for Integrated.
-                double relative = Lufs(shortlterm.Sum() / shortlterm.Count) - 20.0;
-                var lufs = shortlterm.Select(Lufs).Where(l => l > relative).Order().ToList();
+                double relative = Lufs(shortTerm.Sum() / shortTerm.Count) - 20.0;
+                var lufs = shortTerm.Select(Lufs).Where(l => l > relative).Order().ToList();
                 if (lufs.Count > 0)
                     lra = Percentile(lufs, 95.0) - Percentile(lufs, 10.0);
             }
@@ -188,7 +188,7 @@ public static class AmtaLoudness
             (double)Math.Round(Math.Min((decimal)maxSample / 32768, decimal.One), 4, MidpointRounding.ToEven),
             Math.Round(Math.Min(rmsMax, 1.0), 4, MidpointRounding.ToEven),
             momentaryMax,
-            floor,
+            integrated,
             lra);
     }
 

@@ -108,21 +108,21 @@ public sealed class BfsarFile
         var t = new NwRef[8];
         for (int i = 0; i < 8; i++)
             t[i] = r.Ref(b + i * 8);
-        foreach (var tb in t)
+        foreach (var table in t)
         {
-            if (tb.IsNull)
+            if (table.IsNull)
                 continue;
-            int tb_at = b + tb.Offset;
-            switch (tb.Type)
+            int tableAt = b + table.Offset;
+            switch (table.Type)
             {
                 case NwBlockType.SoundInfo:
-                    foreach (var e in r.RefTable(tb_at))
-                        Sounds.Add(ReadSound(r, tb_at + e.Offset));
+                    foreach (var e in r.RefTable(tableAt))
+                        Sounds.Add(ReadSound(r, tableAt + e.Offset));
                     break;
                 case NwBlockType.SoundGroupInfo:
-                    foreach (var e in r.RefTable(tb_at))
+                    foreach (var e in r.RefTable(tableAt))
                     {
-                        int at = tb_at + e.Offset;
+                        int at = tableAt + e.Offset;
                         var g = new SarSoundGroupInfo { StartId = r.U32(at), EndId = r.U32(at + 4) };
                         var rf = r.Ref(at + 8);
                         if (!rf.IsNull)
@@ -135,14 +135,14 @@ public sealed class BfsarFile
                                 g.WaveArchiveIds = IdTable(r, at + rwa.Offset + p.Offset);
                         }
                         g.Params = SarOptionalParams.Read(r, at + 24);
-                        this.SoundGroups.Add(g);
+                        SoundGroups.Add(g);
                     }
 
                     break;
                 case NwBlockType.BankInfo:
-                    foreach (var e in r.RefTable(tb_at))
+                    foreach (var e in r.RefTable(tableAt))
                     {
-                        int at = tb_at + e.Offset;
+                        int at = tableAt + e.Offset;
                         var bk = new SarBankInfo { FileId = r.U32(at) };
                         var rf = r.Ref(at + 4);
                         if (!rf.IsNull)
@@ -153,9 +153,9 @@ public sealed class BfsarFile
 
                     break;
                 case NwBlockType.WaveArchiveInfo:
-                    foreach (var e in r.RefTable(tb_at))
+                    foreach (var e in r.RefTable(tableAt))
                     {
-                        int at = tb_at + e.Offset;
+                        int at = tableAt + e.Offset;
                         WaveArchives.Add(new SarWaveArchiveInfo
                         {
                             FileId = r.U32(at),
@@ -166,25 +166,25 @@ public sealed class BfsarFile
 
                     break;
                 case NwBlockType.GroupInfo:
-                    foreach (var e in r.RefTable(tb_at))
+                    foreach (var e in r.RefTable(tableAt))
                     {
-                        int at = tb_at + e.Offset;
+                        int at = tableAt + e.Offset;
                         Groups.Add(new SarGroupInfo { FileId = r.U32(at), Params = SarOptionalParams.Read(r, at + 4) });
                     }
 
                     break;
                 case NwBlockType.PlayerInfo:
-                    foreach (var e in r.RefTable(tb_at))
+                    foreach (var e in r.RefTable(tableAt))
                     {
-                        int at = tb_at + e.Offset;
+                        int at = tableAt + e.Offset;
                         Players.Add(new SarPlayerInfo { PlayableSoundMax = r.U32(at), Params = SarOptionalParams.Read(r, at + 4) });
                     }
 
                     break;
                 case NwBlockType.FileInfo:
-                    foreach (var e in r.RefTable(tb_at))
+                    foreach (var e in r.RefTable(tableAt))
                     {
-                        int at = tb_at + e.Offset;
+                        int at = tableAt + e.Offset;
                         var loc = r.Ref(at); // internal data or external path
                         var fi = new SarFileInfo { LocationType = loc.Type };
                         if (!loc.IsNull)
@@ -214,15 +214,15 @@ public sealed class BfsarFile
                 case NwBlockType.PlayerParam:
                     PlayerLimits = new SarPlayerLimits
                     {
-                        SequenceSoundMax = r.U16(tb_at),
-                        SequenceTrackMax = r.U16(tb_at + 2),
-                        StreamSoundMax = r.U16(tb_at + 4),
-                        StreamTrackMax = r.U16(tb_at + 6),
-                        StreamChannelMax = r.U16(tb_at + 8),
-                        WaveSoundMax = r.U16(tb_at + 10),
-                        WaveTrackMax = r.U16(tb_at + 12),
-                        StreamBufferTimes = r.U8(tb_at + 14),
-                        Options = r.U32(tb_at + 16),
+                        SequenceSoundMax = r.U16(tableAt),
+                        SequenceTrackMax = r.U16(tableAt + 2),
+                        StreamSoundMax = r.U16(tableAt + 4),
+                        StreamTrackMax = r.U16(tableAt + 6),
+                        StreamChannelMax = r.U16(tableAt + 8),
+                        WaveSoundMax = r.U16(tableAt + 10),
+                        WaveTrackMax = r.U16(tableAt + 12),
+                        StreamBufferTimes = r.U8(tableAt + 14),
+                        Options = r.U32(tableAt + 16),
                     };
                     break;
             }

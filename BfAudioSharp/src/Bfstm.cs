@@ -155,10 +155,10 @@ public abstract class StreamFileBase
                     Span = r.U8(tr + 2),
                     Flags = r.U8(tr + 3),
                 };
-                var ref2 = r.Ref(tr + 4);
-                if (!ref2.IsNull)
+                var channelsRef = r.Ref(tr + 4);
+                if (!channelsRef.IsNull)
                 {
-                    int rd = tr + ref2.Offset;
+                    int rd = tr + channelsRef.Offset;
                     tk.Channels = r.D.Slice(rd + 4, (int)r.U32(rd)).ToArray();
                 }
 
@@ -216,7 +216,7 @@ public abstract class StreamFileBase
 
         long needBytes = NwAudio.DataLength(info.Codec, maxSamples);
         total = Math.Min(total, needBytes);
-        total = Math.Max(0, Math.Min(total, (long)src.Length));
+        total = Math.Max(0, Math.Min(total, src.Length));
         for (int c = 0; c < channels; c++)
             dst[c] = new byte[total];
 

@@ -11,7 +11,7 @@ namespace BfAudioSharp;
 public sealed class BfstpFile : StreamFileBase
 {
     /// <summary>PDAT entries.</summary>
-    public System.Collections.Generic.List<PrefetchData> Prefetch = new();
+    public List<PrefetchData> Prefetch = new();
 
     public static BfstpFile FromBinary(ReadOnlySpan<byte> d)
     {
@@ -47,9 +47,9 @@ public sealed class BfstpFile : StreamFileBase
                 int bytes = 0;
                 for (uint bk = firstBlock; bk < info.BlockCount && bytes < p.PrefetchSize; bk++)
                 {
-                    bool lb = bk == info.BlockCount - 1;
-                    total += lb ? info.LastBlockSamples : info.BlockSamples;
-                    bytes += (int)((long)(lb ? info.LastBlockPaddedSize : info.BlockSize) * f.Channels.Count);
+                    bool last = bk == info.BlockCount - 1;
+                    total += last ? info.LastBlockSamples : info.BlockSamples;
+                    bytes += (int)((long)(last ? info.LastBlockPaddedSize : info.BlockSize) * f.Channels.Count);
                 }
 
                 p.Samples = (uint)Math.Min(total, (long)(info.SampleCount - p.StartFrame));

@@ -62,15 +62,15 @@ public static class Bwav
     }
 
     /// <summary>
-    /// The loop is read from the first channel header only, since ChannelSize equals HeaderSize +
-    /// 0x3C; an end of -1 means the clip has no loop.
+    /// The loop is read from the first channel header only, its end at 0x3C and its start at 0x40;
+    /// an end of -1 means the clip has no loop.
     /// </summary>
     public static (int Start, int End)? Loop(ReadOnlySpan<byte> data)
     {
         Require(data);
-        var end = BinaryPrimitives.ReadInt32LittleEndian(data[ChannelSize..]);
-        var start = BinaryPrimitives.ReadInt32LittleEndian(data[0x50..]);
-        return end == -1 ? null : ((int)start, (int)end);
+        var end = BinaryPrimitives.ReadInt32LittleEndian(data[(HeaderSize + 0x3C)..]);
+        var start = BinaryPrimitives.ReadInt32LittleEndian(data[(HeaderSize + 0x40)..]);
+        return end == -1 ? null : (start, end);
     }
 
     public static PcmAudio Decode(ReadOnlySpan<byte> data)
@@ -107,11 +107,10 @@ public static class Bwav
             switch (codec)
             {
                 case BwavCodec.DspAdpcm:
-                    // Sixteen coefficients, which happen to equal HeaderSize, stored at
-                    // channel-header offset 0x10.
-                    var coefficients = new short[HeaderSize];
-                    for (var i = 0; i < HeaderSize; i++)
-                        coefficients[i] = BinaryPrimitives.ReadInt16LittleEndian(header[(HeaderSize + i * 2)..]);
+                    // Sixteen coefficients, stored at channel-header offset 0x10.
+                    var coefficients = new short[16];
+                    for (var i = 0; i < coefficients.Length; i++)
+                        coefficients[i] = BinaryPrimitives.ReadInt16LittleEndian(header[(0x10 + i * 2)..]);
                     var gain = BinaryPrimitives.ReadInt16LittleEndian(header[0x46..]);
                     var history = BinaryPrimitives.ReadInt16LittleEndian(header[0x48..]);
                     // The byte length is taken from the sample count, not from the next channel's
@@ -217,8 +216,8 @@ public static class Bwav
             BinaryPrimitives.WriteUInt32LittleEndian(header[4..], (uint)sampleRate);
             BinaryPrimitives.WriteUInt32LittleEndian(header[8..], (uint)samples);
             BinaryPrimitives.WriteUInt32LittleEndian(header[12..], (uint)samples);
-            for (var i = 0; i < HeaderSize; i++)
-                BinaryPrimitives.WriteInt16LittleEndian(header[(HeaderSize + i * 2)..], coefficients[i]);
+            for (var i = 0; i < coefficients.Length; i++)
+                BinaryPrimitives.WriteInt16LittleEndian(header[(0x10 + i * 2)..], coefficients[i]);
             BinaryPrimitives.WriteUInt32LittleEndian(header[0x30..], (uint)offsets[c]); // start offset
             BinaryPrimitives.WriteUInt32LittleEndian(header[0x34..], (uint)offsets[c]); // initial read offset
             BinaryPrimitives.WriteUInt32LittleEndian(header[0x38..], 1);
@@ -261,7 +260,7 @@ public static class Bwav
             var kept = (int)Math.Min(samples, (uint)PrefetchSamples);
             // DSP frames are 8 bytes per 14 samples, rounded up. For example, 14336 samples take
             // 1024 frames, which is 8192 bytes.
-            var size = (kept + 14 - 1) / 14 * 8;
+            var size = (kept + Dsp.FrameSamples - 1) / Dsp.FrameSamples * Dsp.FrameBytes;
             BinaryPrimitives.WriteUInt32LittleEndian(result.AsSpan()[(p + 12)..], (uint)kept);
             BinaryPrimitives.WriteUInt32LittleEndian(result.AsSpan()[(p + 0x34)..], (uint)cursor);
             // A slice is clamped to the bytes left in the file, so a short source makes a shorter

@@ -3,7 +3,7 @@ namespace BfAudioSharp;
 using System.Buffers.Binary;
 using System.Text;
 
-/// <summary>A reference into the string or chunk host of an NW4R container.</summary>
+/// <summary>A reference into the string or chunk host of an NW4F container.</summary>
 public readonly record struct NwRef(ushort Type, int Offset)
 {
     /// <summary>
@@ -19,8 +19,8 @@ public readonly record struct NwSizedRef(ushort Type, int Offset, uint Size)
 }
 
 /// <summary>
-/// A cursor over one NW4R container. Every offset the format uses is relative to the
-/// start of <see cref="D"/>, so the slice handed in must start at the BCSR/BFSR/... magic.
+/// A cursor over one NW4F container. Every offset the format uses is relative to the
+/// start of <see cref="D"/>, so the slice handed in must start at the FSAR/FSTM/... magic.
 /// </summary>
 public readonly ref struct NwReader
 {

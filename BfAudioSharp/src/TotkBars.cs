@@ -68,13 +68,13 @@ public sealed class TotkBars
 
         if (version >= 5)
         {
-            uint vol  = U32(data, amta + 16);   // offset of the volume block (0 when absent)
-            uint four = U32(data, amta + 20);   // optional marker-table offset
+            uint vol         = U32(data, amta + 16);   // offset of the volume block (0 when absent)
+            uint markerTable = U32(data, amta + 20);   // optional marker-table offset
             var v5 = new TotkAmta { ChannelCount = amta + 49 < data.Length ? data[amta + 49] : 0 };
-            if (four != 0)
+            if (markerTable != 0)
             {
                 // The marker-table offset is relative to the start of the AMTA block.
-                int off = amta + (int)four;
+                int off = amta + (int)markerTable;
                 uint n = U32(data, off);
                 for (int j = 0; j < n; j++)
                 {
@@ -108,11 +108,11 @@ public sealed class TotkBars
         int fileSec = amta + (int)U32(data, amta + 12);
         int markers = (int)U32(data, amta + 16);
         // v3 and later keep the STRG offset at 24, earlier versions at 20.
-        int oddStrg = (int)U32(data, amta + (version >= 3 ? 24 : 20));
-        if (oddStrg == 0) throw new InvalidDataException($"AMTA at 0x{amta:x}: STRG section offset is zero - cannot read asset name");
+        int strgOffset = (int)U32(data, amta + (version >= 3 ? 24 : 20));
+        if (strgOffset == 0) throw new InvalidDataException($"AMTA at 0x{amta:x}: STRG section offset is zero - cannot read asset name");
         // A zero STRG offset would point the string table back at the AMTA header, so it is
         // rejected above.
-        int strg = amta + oddStrg + 8;                    // past the 8-byte block header
+        int strg = amta + strgOffset + 8;                 // past the 8-byte block header
         int file = fileSec + 8;
 
         // Bit 2 of this byte is the loop flag.
