@@ -48,9 +48,9 @@ public sealed class BfsarFile
 
         if (f.Header.Find(NwBlockType.Strg) is { } strg)
             f.ReadStrings(r, strg.Offset + 8);
-        var info2 = f.Header.Find(NwBlockType.Info2);
+        var file = f.Header.Find(NwBlockType.Info2);
         if (f.Header.Find(NwBlockType.Info) is { } info)
-            f.ReadInfo(r, info.Offset + 8, info2 is { } i2 ? i2.Offset + 8 : -1);
+            f.ReadInfo(r, info.Offset + 8, file is { } fb ? fb.Offset + 8 : -1);
         return f;
     }
 
